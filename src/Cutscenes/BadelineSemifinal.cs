@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using Celeste;
 using Microsoft.Xna.Framework;
 using MonoMod.RuntimeDetour;
-using MonoMod.Cil;
 
 using Monocle;
 using Celeste.Mod;
 using Celeste.Mod.Entities;
-using Celeste.Mod.Helpers;
 
 namespace RotationCollab.Cutscenes {
     [CustomEvent("RotationCollab/BadelineSemiFinal")]

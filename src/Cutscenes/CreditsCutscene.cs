@@ -10,7 +10,6 @@ using System;
 using System.Collections;
 using Celeste.Mod.Entities;
 using Celeste.Mod.CollabUtils2.Entities;
-using RotationCollab.Module;
 
 namespace RotationCollab.Cutscenes
 {

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using System.Collections;
 using System.Collections.Generic;
-using RotationCollab.Module;
 using MonoMod.RuntimeDetour;
 
 namespace RotationCollab.Cutscenes

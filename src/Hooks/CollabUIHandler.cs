@@ -6,13 +6,11 @@ using Celeste.Mod.CollabUtils2.Triggers;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using System.Reflection;
-using MonoMod.Cil;
 using Mono.Cecil.Cil;
 using Mono.Cecil;
 using System.Collections.Generic;
 using Monocle;
 using System.Linq;
-using Celeste.Mod.Meta;
 using MonoMod.RuntimeDetour;
 using MonoMod.Utils;
 

@@ -2,7 +2,6 @@ using System;
 using Celeste;
 using Celeste.Mod;
 using Celeste.Mod.Entities;
-using MonoMod.ModInterop;
 using MonoMod.Utils;
 using System.Reflection;
 using Microsoft.Xna.Framework;

@@ -1,6 +1,5 @@
 using RotationCollab.Cutscenes;
 using Celeste;
-using Celeste.Mod.Meta;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;
 using MonoMod.Utils;

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Celeste;
+using Celeste.Mod;
+using Celeste.Mod.CollabLobbyUI;
+using Monocle;
+using VivHelper;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RotationCollab.Tests {
+    // Registers the mod, after the given stand-in mods, as Everest does, and unregisters them all on Dispose.
+    public sealed class Loaded : IDisposable {
+        public const string Gym = "RotationCollab/0-Gyms/1-Lobby", Lobby = "RotationCollab/0-Lobbies/1-Lobby";
+        readonly List<EverestModule> modules = new List<EverestModule>();
+        readonly TextWriter console = Console.Out;
+        public readonly StringWriter Output = new StringWriter();
+
+        [ModuleInitializer]
+        internal static void LoadContent() {
+            string root = Path.Combine(AppContext.BaseDirectory, "../../../..");
+            Dialog.Language = Language.FromTxt(Path.Combine(root, "Dialog/English.txt"));
+            GFX.SpriteBank = new SpriteBank(Path.Combine(root, "Graphics/Sprites.xml"));
+        }
+
+        public Loaded(bool lobbyUI = false, bool vivHelper = false) {
+            Console.SetOut(Output);
+            if (lobbyUI)
+                Register(new CollabLobbyUIModule());
+            if (vivHelper)
+                Register(new VivHelperModule());
+            Register(new MainModule());
+        }
+
+        void Register(EverestModule module) {
+            Everest.Register(module);
+            modules.Insert(0, module);
+        }
+
+        // Enters the first of the given rooms (level elements) of a map with that SID and runs one frame.
+        public static Level Enter(string sid, string rooms, params string[] flags) {
+            Session session = new Session(new MapData(new AreaKey(sid), BinaryPacker.FromXml($"<Map><levels>{rooms}</levels></Map>")));
+            foreach (string flag in flags)
+                session.SetFlag(flag);
+            LevelEnter.Go(session, false);
+            return Frames(1);
+        }
+
+        public static Level Frames(int count) {
+            Level level = (Level) Engine.Scene;
+            for (int i = 0; i < count && Engine.Scene == level; i++)
+                Engine.Update();
+            return level;
+        }
+
+        public void Dispose() {
+            modules.ForEach(Everest.Unregister);
+            Console.SetOut(console);
+            Input.Talk.Pressed = Input.MenuConfirm.Pressed = false;
+        }
+    }
+}
