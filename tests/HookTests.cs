@@ -1,0 +1,31 @@
+using System.Linq;
+using Celeste;
+using Xunit;
+
+namespace RotationCollab.Tests {
+    public class HookTests {
+        static int[] Built(Level level) => level.Entities.Where(e => e is not Player).Select(e => e.SourceId.ID).OrderBy(id => id).ToArray();
+
+        static string Talkers(string room) =>
+            $"<level name=\"{room}\"><entities>" + string.Concat((room == "A-04" ? new[] { 160, 767 } : new[] { 182, 996, 774, 1590, 772 }).Select(id => $"<fallingBlock id=\"{id}\" />")) + "</entities></level>";
+
+        [Theory]
+        [InlineData("A-04", null, new[] { 160, 767 })]
+        [InlineData("A-01", "theo_chatcooler", new[] { 996 })]
+        [InlineData("A-01", "theo_askracecooler", new[] { 182, 772, 774, 1590 })]
+        [InlineData("A-01", "theo_beforerace", new int[0])]
+        public void GymFlagsPickTheTalkerStateThatIsBuilt(string room, string flag, int[] built) {
+            using (new Loaded())
+                Assert.Equal(built, Built(Loaded.Enter(Loaded.Gym, Talkers(room), flag == null ? new string[0] : new[] { flag })));
+        }
+
+        [Fact]
+        public void GymFlagsLeaveOtherMapsAlone() {
+            using (new Loaded()) {
+                Level level = Loaded.Enter("Other/Map", Talkers("A-01"), "theo_chatcooler");
+                Assert.Empty(level.Session.DoNotLoad);
+                Assert.Equal(new[] { 182, 772, 774, 996, 1590 }, Built(level));
+            }
+        }
+    }
+}
