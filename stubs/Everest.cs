@@ -37,7 +37,8 @@ namespace Celeste.Mod {
                     EntityTypes[id] = type;
                 foreach (string id in type.GetCustomAttributes<CustomEventAttribute>().SelectMany(a => a.IDs))
                     EventTypes[id] = type;
-                if (module != null && type.IsSubclassOf(typeof(EverestMapDataProcessor)))
+                // The stand-in mods share one assembly, so a module takes the processors of its own namespace.
+                if (module != null && type.IsSubclassOf(typeof(EverestMapDataProcessor)) && type.Namespace.StartsWith(module.GetType().Namespace))
                     Processors.TryAdd(type, module);
             }
         }

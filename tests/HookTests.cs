@@ -1,5 +1,6 @@
 using System.Linq;
 using Celeste;
+using VivHelper.Entities;
 using Xunit;
 
 namespace RotationCollab.Tests {
@@ -25,6 +26,19 @@ namespace RotationCollab.Tests {
                 Level level = Loaded.Enter("Other/Map", Talkers("A-01"), "theo_chatcooler");
                 Assert.Empty(level.Session.DoNotLoad);
                 Assert.Equal(new[] { 182, 772, 774, 996, 1590 }, Built(level));
+            }
+        }
+
+        [Theory]
+        [InlineData(Loaded.Gym, true, "rotationcollab_theo_player_playback")]
+        [InlineData("Other/Map", true, "player_playback")]
+        [InlineData(Loaded.Gym, false, "player_playback")]
+        public void TheoPlaybackSkinsVivHelpersPlaybackInTheGymOnly(string sid, bool vivHelper, string sprite) {
+            PlayerSprite.FrameMetadata.Clear();
+            using (new Loaded(vivHelper: vivHelper)) {
+                Level level = Loaded.Enter(sid, "<level name=\"A-01\"><entities><VivHelper_x002F_CustomPlayerPlayback id=\"5\" /></entities></level>");
+                Assert.Equal(sprite, level.Entities.FindFirst<CustomPlayerPlayback>().Sprite.Id);
+                Assert.Equal(vivHelper, PlayerSprite.FrameMetadata.ContainsKey("rotationcollab_theo_player_playback"));
             }
         }
     }
