@@ -1,5 +1,6 @@
 using System.Linq;
 using Celeste;
+using Celeste.Mod.CollabUtils2.UI;
 using VivHelper.Entities;
 using Xunit;
 
@@ -39,6 +40,19 @@ namespace RotationCollab.Tests {
                 Level level = Loaded.Enter(sid, "<level name=\"A-01\"><entities><VivHelper_x002F_CustomPlayerPlayback id=\"5\" /></entities></level>");
                 Assert.Equal(sprite, level.Entities.FindFirst<CustomPlayerPlayback>().Sprite.Id);
                 Assert.Equal(vivHelper, PlayerSprite.FrameMetadata.ContainsKey("rotationcollab_theo_player_playback"));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheMarkerStartsTheSpeedBerryTimerAsItAwakes(bool marker) {
+            using (new Loaded()) {
+                string entities = "<CollabUtils2_x002F_SpeedBerry id=\"2\" />" + (marker ? "<RotationCollab_x002F_StartSpeedOnGrab id=\"1\" />" : "");
+                SpeedBerryTimerDisplay timer = Loaded.Enter("Other/Map", $"<level name=\"a\"><entities>{entities}</entities></level>").Entities.FindFirst<SpeedBerryTimerDisplay>();
+                Loaded.Frames(30);
+                Assert.Equal(marker, timer.TimerRunning);
+                Assert.Equal(marker, timer.Time > 0.4f);
             }
         }
     }
