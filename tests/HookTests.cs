@@ -1,6 +1,11 @@
+using System.Collections.Generic;
 using System.Linq;
 using Celeste;
+using Celeste.Mod.CollabLobbyUI;
+using Celeste.Mod.CollabUtils2.Triggers;
 using Celeste.Mod.CollabUtils2.UI;
+using Microsoft.Xna.Framework;
+using MonoMod.Utils;
 using VivHelper.Entities;
 using Xunit;
 
@@ -53,6 +58,32 @@ namespace RotationCollab.Tests {
                 Loaded.Frames(30);
                 Assert.Equal(marker, timer.TimerRunning);
                 Assert.Equal(marker, timer.Time > 0.4f);
+            }
+        }
+
+        static string Triggers() => string.Join(", ", DynamicData.For(CollabLobbyUIModule.Instance).Get<Dictionary<Trigger, string>>("triggers").Select(t => $"{t.Key.GetType().Name} {t.Value}"));
+
+        [Theory]
+        [InlineData(Loaded.Lobby, true, "FakeChapterPanel a, FakeChapterPanel b", "a, b")]
+        [InlineData(Loaded.Lobby, false, "", "real")]
+        [InlineData("Other/Map", true, "ChapterPanelTrigger real", "a, b")]
+        public void FakeChapterPanelsStandInForTheRealOnesInTheLobby(string sid, bool fakes, string triggers, string maps) {
+            using (new Loaded(lobbyUI: true)) {
+                string panels = "<CollabUtils2_x002F_ChapterPanelTrigger id=\"4\" map=\"real\" />"
+                    + (fakes ? "<RotationCollab_x002F_FakeChapterPanel id=\"2\" map=\"a\" /><RotationCollab_x002F_FakeChapterPanel id=\"3\" map=\"b\" />" : "");
+                Loaded.Enter(sid, $"<level name=\"a\"><triggers>{panels}</triggers></level>");
+                Assert.Equal(triggers, Triggers());
+                Assert.Equal(maps, string.Join(", ", CollabLobbyUIModule.Instance.LobbyMaps));
+            }
+        }
+
+        [Fact]
+        public void LeavingTheLobbyEndsThePanelHook() {
+            using (new Loaded(lobbyUI: true)) {
+                Level level = Loaded.Enter(Loaded.Lobby, "<level name=\"a\" />");
+                new LevelExit(LevelExit.Mode.SaveAndQuit, level.Session);
+                new ChapterPanelTrigger(new EntityData { Values = new() { ["map"] = "real" } }, Vector2.Zero);
+                Assert.Equal("ChapterPanelTrigger real", Triggers());
             }
         }
     }
