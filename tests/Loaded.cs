@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Celeste;
 using Celeste.Mod;
@@ -54,6 +55,22 @@ namespace RotationCollab.Tests {
             for (int i = 0; i < count && Engine.Scene == level; i++)
                 Engine.Update();
             return level;
+        }
+
+        // The dialog lines said: what was printed that is not a log line.
+        public string[] Said() => Output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(l => !l.StartsWith("[")).ToArray();
+
+        // Enters the rooms with Talk and Confirm held, skips the cutscene after a frame if asked, and runs the frames.
+        public static Level Play(string rooms, int frames, out string[] said, bool skip = false, params string[] flags) {
+            using (Loaded mod = new Loaded()) {
+                Input.Talk.Pressed = Input.MenuConfirm.Pressed = true;
+                Level level = Enter("Other/Map", rooms, flags);
+                if (skip)
+                    Frames(1).SkipCutscene();
+                Frames(frames);
+                said = mod.Said();
+                return level;
+            }
         }
 
         public void Dispose() {
