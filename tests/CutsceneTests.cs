@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Celeste;
+using Monocle;
 using Celeste.Mod.MaxHelpingHand.Entities;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -37,6 +38,26 @@ namespace RotationCollab.Tests {
         [Fact]
         public void ASkippedFinaleLeavesTheHeartRaised() {
             AssertOneRaisedHeart(Loaded.Play(string.Format(Finale, ""), 60, out _, skip: true));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheSemiFinalSetsOffTheAlarmUnlessItWasSetOff(bool alarmActivated) {
+            Audio.SetMusic(null);
+            Level level = Loaded.Play("<level name=\"a\" x=\"3000\" y=\"-1800\"><entities><player x=\"300\" y=\"100\" /><finalBoss id=\"1\" x=\"700\" y=\"100\" />"
+                + "<fallingBlock id=\"2\" x=\"400\" /><fallingBlock id=\"3\" x=\"500\" /></entities><triggers>"
+                + "<eventTrigger id=\"4\" x=\"250\" y=\"50\" width=\"100\" height=\"100\" event=\"RotationCollab/BadelineSemiFinal\" /></triggers></level>",
+                900, out string[] said, false, alarmActivated ? new[] { "alarm_activated" } : new string[0]);
+            string[] keys = { "RotationCollab_Lobby_Badeline_Where_Heart", "RotationCollab_Lobby_Intruder_Alert", "RotationCollab_Lobby_Badeline_Shut_Up", "RotationCollab_Lobby_Badeline_Trapped" };
+            Assert.Equal(alarmActivated ? new string[0] : keys.Select(k => Dialog.Clean(k)), said);
+            Assert.Equal(new HashSet<string> { "alarm_activated", "alarmStarted", "alarmBurned" }, level.Session.Flags);
+            Assert.All(level.Entities.FindAll<FallingBlock>(), b => Assert.Equal(alarmActivated ? -1800 : -1680, b.Position.Y));
+            Assert.Empty(level.Entities.FindAll<FinalBossBeam>());
+            Sprite boss = level.Entities.FindFirst<FinalBoss>().Sprite;
+            Assert.Equal(("idle", true), (boss.CurrentAnimationID, boss.FlipX));
+            Assert.Equal("event:/drarinix_rotationcollab_music", Audio.CurrentMusic);
+            Assert.Equal(Player.StNormal, level.Tracker.GetEntity<Player>().StateMachine.State);
         }
     }
 }

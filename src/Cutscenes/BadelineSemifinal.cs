@@ -120,7 +120,7 @@ namespace RotationCollab.Cutscenes {
                 playAlarm = false;
                 yield return 0.2f;
                 npc.Sprite.FlipX = true;
-                yield return Textbox.Say("RotationColla_Lobby_Badeline_Trapped");
+                yield return Textbox.Say("RotationCollab_Lobby_Badeline_Trapped");
                 EndCutscene(Level);
             }
         }
