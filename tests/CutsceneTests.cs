@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using Bitsbolts.Entities;
 using Celeste;
+using Celeste.Mod.CollabUtils2.UI;
 using Monocle;
 using Celeste.Mod.MaxHelpingHand.Entities;
 using Microsoft.Xna.Framework;
@@ -58,6 +60,28 @@ namespace RotationCollab.Tests {
             Assert.Equal(("idle", true), (boss.CurrentAnimationID, boss.FlipX));
             Assert.Equal("event:/drarinix_rotationcollab_music", Audio.CurrentMusic);
             Assert.Equal(Player.StNormal, level.Tracker.GetEntity<Player>().StateMachine.State);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheCreditsScrollInRoomE6AndExitToTheLobbyOnConfirm(bool confirm) {
+            using (new Loaded()) {
+                Input.MenuConfirm.Pressed = confirm;
+                Level level = Loaded.Enter("Other/Map", "<level name=\"a\"><entities><player x=\"10\" y=\"10\" /></entities><triggers>"
+                    + "<eventTrigger id=\"4\" width=\"100\" height=\"100\" event=\"RotationCollab/Credits\" /></triggers></level><level name=\"e6\" x=\"1000\" />");
+                CreditsScroller scroller = Loaded.Frames(1).Entities.FindFirst<CreditsScroller>();
+                int frames = 0, needed = (int) (scroller.EndScroll / 75 * 60);
+                float scroll = 0;
+                for (; Engine.Scene == level && frames < needed + 60; frames++) {
+                    scroll = scroller.Scroll;
+                    Engine.Update();
+                }
+                Assert.Equal("e6", level.Session.Level);
+                Assert.Equal(scroller.EndScroll, scroll);
+                Assert.Equal(confirm, Engine.Scene is LevelExitToLobby { mode: LevelExit.Mode.Completed });
+                Assert.InRange(frames, confirm ? needed : needed + 60, confirm ? needed + 2 : needed + 60);
+            }
         }
     }
 }
