@@ -21,13 +21,11 @@ namespace Celeste.Mod.CollabUtils2.Entities {
     [CustomEntity("CollabUtils2/SpeedBerry")]
     [Tracked]
     public class SpeedBerry : Entity {
-        public UI.SpeedBerryTimerDisplay TimerDisplay;
-
         public SpeedBerry(EntityData data, Vector2 offset) : base(data.Position + offset) { }
 
         public override void Added(Scene scene) {
             base.Added(scene);
-            scene.Add(TimerDisplay = new UI.SpeedBerryTimerDisplay());
+            scene.Add(new UI.SpeedBerryTimerDisplay());
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Monocle {
 
         public virtual void Update() {
             Entities.UpdateLists();
-            foreach (Entity e in Entities.ToList())
+            foreach (Entity e in Entities)
                 if (e.Active && e.Scene == this)
                     e.Update();
         }
@@ -119,7 +119,7 @@ namespace Monocle {
         public virtual void Added(Scene scene) => Scene = scene;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void Awake(Scene scene) => Components.ToList().ForEach(c => c.EntityAwake());
+        public virtual void Awake(Scene scene) { }
 
         public virtual void Removed(Scene scene) => Scene = null;
 
@@ -146,11 +146,10 @@ namespace Monocle {
 
     public class Component {
         public Entity Entity;
-        public bool Active = true, Visible = true;
+        public bool Active = true;
 
         public Scene Scene => Entity?.Scene;
 
-        public virtual void EntityAwake() { }
         public virtual void Update() { }
         public void RemoveSelf() => Entity?.Remove(this);
     }
