@@ -54,6 +54,8 @@ namespace Celeste {
                 Attributes.TryGetValue(name, out object value) ? value.ToString() : defaultValue;
 
             public float AttrFloat(string name) => float.Parse(Attr(name, "0"), CultureInfo.InvariantCulture);
+
+            public Vector2 AttrVector() => new Vector2(AttrFloat("x"), AttrFloat("y"));
         }
 
         public static Element FromXml(string xml) => Read(XElement.Parse(xml));
@@ -96,11 +98,11 @@ namespace Celeste {
 
         public LevelData(BinaryPacker.Element level) {
             Name = level.Attr("name");
-            Position = new Vector2(level.AttrFloat("x"), level.AttrFloat("y"));
+            Position = level.AttrVector();
             foreach (BinaryPacker.Element list in level.Children)
                 foreach (BinaryPacker.Element e in list.Children)
                     if (e.Name == "player")
-                        Spawns.Add(Position + new Vector2(e.AttrFloat("x"), e.AttrFloat("y")));
+                        Spawns.Add(Position + e.AttrVector());
                     else if (list.Name == "entities")
                         Entities.Add(Read(e));
                     else if (list.Name == "triggers")
@@ -109,9 +111,9 @@ namespace Celeste {
 
         EntityData Read(BinaryPacker.Element e) => new EntityData {
             ID = (int) e.AttrFloat("id"), Name = e.Name, Level = this,
-            Position = new Vector2(e.AttrFloat("x"), e.AttrFloat("y")),
+            Position = e.AttrVector(),
             Width = (int) e.AttrFloat("width"), Height = (int) e.AttrFloat("height"),
-            Nodes = e.Children.Where(n => n.Name == "node").Select(n => new Vector2(n.AttrFloat("x"), n.AttrFloat("y"))).ToArray(),
+            Nodes = e.Children.Where(n => n.Name == "node").Select(n => n.AttrVector()).ToArray(),
             Values = e.Attributes.Where(a => !placement.Contains(a.Key)).ToDictionary(a => a.Key, a => a.Value)
         };
     }
