@@ -18,7 +18,7 @@ namespace RotationCollab.Tests {
 
         [Theory]
         [InlineData("A-04", null, new[] { 160, 767 })]
-        [InlineData("A-01", "theo_chatcooler", new[] { 996 })]
+        [InlineData("A-01", "theo_chatcooler", new[] { 182, 996 })]
         [InlineData("A-01", "theo_askracecooler", new[] { 182, 772, 774, 1590 })]
         [InlineData("A-01", "theo_beforerace", new int[0])]
         public void GymFlagsPickTheTalkerStateThatIsBuilt(string room, string flag, int[] built) {

@@ -48,9 +48,8 @@ namespace RotationCollab.Hooks {
             doNotLoad.Set(new EntityID("A-04", 767), talkerState != TalkerState.Lifting);
             doNotLoad.Set(new EntityID("A-01", 182), talkerState != TalkerState.ChatCooler);
             doNotLoad.Set(new EntityID("A-01", 996), talkerState != TalkerState.ChatCooler);
-            // A-01 182 is also set on line 403, so this later call decides its final state; it
-            // loads only in AskRaceCooler.
-            doNotLoad.Set(new EntityID("A-01", 182), talkerState != TalkerState.AskRaceCooler);
+            // A-01 182 belongs to both cooler states, so this later call keeps it in ChatCooler too.
+            doNotLoad.Set(new EntityID("A-01", 182), talkerState != TalkerState.ChatCooler && talkerState != TalkerState.AskRaceCooler);
             doNotLoad.Set(new EntityID("A-01", 774), talkerState != TalkerState.AskRaceCooler);
             doNotLoad.Set(new EntityID("A-01", 1590), talkerState != TalkerState.AskRaceCooler);
             doNotLoad.Set(new EntityID("A-01", 772), talkerState != TalkerState.AskRaceCooler);
