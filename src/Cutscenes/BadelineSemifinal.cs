@@ -65,8 +65,8 @@ namespace RotationCollab.Cutscenes {
                 session.SetFlag("alarmBurned", false);
                 session.SetFlag("alarmFlashing", false);
                 session.SetFlag("alarmExtend", false);
-                // State 11 holds the player still for the scripted walk; OnEnd sets it back to 0.
-                player.StateMachine.State = 11;
+                // The dummy state holds the player still for the scripted walk; OnEnd sets it back to normal.
+                player.StateMachine.State = Player.StDummy;
                 yield return player.DummyWalkTo(3320f);
                 yield return CameraTo(new Vector2(3630f, -1648f), 2);
                 yield return Textbox.Say("RotationCollab_Lobby_Badeline_Where_Heart");
@@ -134,7 +134,7 @@ namespace RotationCollab.Cutscenes {
         /// </summary>
         public override void OnEnd(Level level) {
             // There's some FAAAAR better way to do this. But I don't care.
-            player.StateMachine.state = 0;
+            player.StateMachine.state = Player.StNormal;
             level.Session.SetFlag("shop_alarm", false);
             level.Session.SetFlag("alarm_activated", true);
             level.Session.SetFlag("alarmStarted", true);
