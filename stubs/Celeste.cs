@@ -194,7 +194,6 @@ namespace Celeste {
 
         public void SkipCutscene() {
             CutsceneEntity cutscene = Entities.FindFirst<CutsceneEntity>();
-            cutscene.WasSkipped = true;
             cutscene.EndCutscene(this);
         }
     }
@@ -276,7 +275,6 @@ namespace Celeste {
     }
 
     public abstract class CutsceneEntity : Entity {
-        public bool WasSkipped;
         public Level Level;
 
         public CutsceneEntity(bool fadeInOnSkip = true, bool endingChapterAfter = false) { }

@@ -120,8 +120,6 @@ namespace RotationCollab.Cutscenes
         {
             Scroller.RemoveSelf();
 
-            bool skipped = WasSkipped;
-
             // Input is restored before leaving so the lobby scene receives input again.
             MInput.Disabled = false;
 

@@ -45,8 +45,7 @@ namespace RotationCollab.Hooks
         }
         static object get_prop(Type t, string prop, BindingFlags flags, object o)
         {
-            var f = t.GetProperty(prop, flags);
-            return f.GetValue(o);
+            return t.GetProperty(prop, flags).GetValue(o);
         }
 
         [OnLoad]
