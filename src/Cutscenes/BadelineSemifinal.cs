@@ -16,7 +16,7 @@ namespace RotationCollab.Cutscenes {
         bool playAlarm = false;
         Coroutine alarmCoroutine;
         Coroutine laserCoroutine;
-        List<FallingBlock> fallingBlock;
+        List<FallingBlock> fallingBlocks;
 
         FinalBoss npc;
         FinalBossBeam laser;
@@ -49,7 +49,7 @@ namespace RotationCollab.Cutscenes {
             }
         }
         private IEnumerator Cutscene() {
-            fallingBlock = Level.Entities.FindAll<FallingBlock>();
+            fallingBlocks = Level.Entities.FindAll<FallingBlock>();
             // The scene must contain a FinalBoss; otherwise npc is null and the next line throws.
             npc = Level.Entities.FindFirst<FinalBoss>();
             npc.Sprite.Play("idle");
@@ -81,7 +81,7 @@ namespace RotationCollab.Cutscenes {
                 // Moves every falling block down 2 pixels a frame for 60 frames, 120 pixels in
                 // all.
                 for (int i = 0; i < 60; i++) {
-                    fallingBlock.ForEach(fb => {
+                    fallingBlocks.ForEach(fb => {
                         fb.MoveV(2);
                     });
                     yield return null;
